@@ -1,0 +1,9 @@
+namespace DataTrac
+{
+    /// <summary>
+    /// Binds OperatingMode values through the shared EnumConverter behaviour, with no additions.
+    /// </summary>
+    public class OperatingModeConverter : EnumConverter<OperatingMode>
+    {
+    }
+}
