@@ -3,7 +3,7 @@ using System;
 using System.Diagnostics;
 using System.Windows;
 
-namespace WeldeRen
+namespace DataTrac
 {
     /// <summary>
     /// Interaction logic for App.xaml
@@ -37,7 +37,7 @@ namespace WeldeRen
         {
             base.OnStartup(e);
 
-            using (var mgr = new UpdateManager(WeldeRen.Properties.Settings.Default.UpdateCheckPath))
+            using (var mgr = new UpdateManager(DataTrac.Properties.Settings.Default.UpdateCheckPath))
             {
                 // Squirrel event handlers are set up while mgr is still alive, since the callbacks
                 // use it.

@@ -11,18 +11,15 @@ namespace DataTrac
     /// Pump status for binding, with per-property validation errors. Flow and Pressure are checked
     /// against the current OperatingMode.
     /// </summary>
-    public class PocketPumpStatus : INotifyPropertyChanged, INotifyDataErrorInfo
+    public abstract class PumpControl : ValidatingModel
     {
         RunState runState;
         int flow;
-        FlowUnit flowUnit;
         double pressure;
         OperatingMode operatingMode;
 
         private const string INVALID_FLOW = "Flow must be 5–500 mL/min";
         private const string INVALID_PRESSURE = "Pressure must be 1.0–20.0 inH₂O";
-
-        public event PropertyChangedEventHandler PropertyChanged;
 
         public RunState RunState
         {
@@ -53,17 +50,20 @@ namespace DataTrac
             }
         }
       
-        public FlowUnit FlowUnit
+        public abstract FlowUnit FlowUnit { get; }
+
+        public abstract int MinFlow { get; }
+
+        public abstract int MaxFlow { get; }
+
+        public double MinPressure
         {
-            get 
-            {
-                return flowUnit;
-            }
-            set
-            {
-                flowUnit = value;
-                OnPropertyChanged("FlowUnit");
-            }
+            get { return 1.0; }
+        }
+
+        public double MaxPressure
+        {
+            get { return 20.0; }
         }
 
         public double Pressure
@@ -97,16 +97,7 @@ namespace DataTrac
             }
         }
 
-        protected void OnPropertyChanged(string name)
-        {
-            PropertyChangedEventHandler handler = PropertyChanged;
-            if (handler != null)
-            {
-                handler(this, new PropertyChangedEventArgs(name));
-            }
-        }
-
-        private void ValidateFlowRate()
+        protected virtual void ValidateFlowRate()
         {
             if (OperatingMode == OperatingMode.Flow && (flow < 5 || flow > 500))
                 AddError("Flow", INVALID_FLOW);
@@ -114,12 +105,29 @@ namespace DataTrac
                 RemoveError("Flow", INVALID_FLOW);
         }
 
-        private void ValidatePressure()
+        protected virtual void ValidatePressure()
         {
             if (OperatingMode == OperatingMode.Pressure && (pressure < 1.0 || pressure > 20.0))
                 AddError("Pressure", INVALID_PRESSURE);
             else
                 RemoveError("Pressure", INVALID_PRESSURE);
+        }
+    }
+
+    /// <summary>
+    /// Notify-and-validate plumbing shared by PumpControl and PumpPreset.
+    /// </summary>
+    public abstract class ValidatingModel : INotifyPropertyChanged, INotifyDataErrorInfo
+    {
+        public event PropertyChangedEventHandler PropertyChanged;
+
+        protected void OnPropertyChanged(string name)
+        {
+            PropertyChangedEventHandler handler = PropertyChanged;
+            if (handler != null)
+            {
+                handler(this, new PropertyChangedEventArgs(name));
+            }
         }
 
         /// <summary>
