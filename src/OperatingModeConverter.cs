@@ -7,3 +7,13 @@ namespace DataTrac
     {
     }
 }
+
+namespace DataTrac
+{
+    /// <summary>
+    /// Binds the Run, Pause and Stop buttons to a pump's RunState.
+    /// </summary>
+    public class RunStateConverter : EnumConverter<RunState>
+    {
+    }
+}
