@@ -1,0 +1,14 @@
+/* Stand-in for Windows' kernel32.dll used for tests on Linux: only the thread's last
+   error, shared with the setupapi stand-in (libsetupapi.so links to this library). */
+
+static __thread int last_error;
+
+int GetLastError(void)
+{
+    return last_error;
+}
+
+void SetLastError(int error)
+{
+    last_error = error;
+}
