@@ -600,6 +600,8 @@ namespace DataTrac
 				// "log search 0" reply must hold a count field; a missing key throws
 				// KeyNotFoundException.
 				info.HistoryRecords = Int32.Parse(statusValues["count"], CultureInfo.InvariantCulture);
+				// A record line follows the count; it is read so it does not linger on the port.
+				ReadLine();
 				return info;
 			});
 		}
