@@ -84,7 +84,8 @@ namespace DataTrac
         private void DrawText(DrawingContext dc, string text, Point at)
         {
             dc.DrawText(new FormattedText(text, CultureInfo.CurrentCulture, FlowDirection.LeftToRight,
-                                          new Typeface("Segoe UI"), 10, Brushes.Black), at);
+                                          new Typeface("Segoe UI"), 10, Brushes.Black,
+                                          VisualTreeHelper.GetDpi(this).PixelsPerDip), at);
         }
     }
 }
