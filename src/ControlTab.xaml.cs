@@ -252,7 +252,7 @@ namespace DataTrac
                     }
                     break;
                 case OperatingMode.Pressure:
-                    control.Pressure -= 0.1;
+                    control.Pressure = Math.Round(control.Pressure - 0.1, 1);
                     if (control.Pressure < 1.0)
                     {
                         control.Pressure = 1.0;
@@ -276,7 +276,7 @@ namespace DataTrac
                     }
                     break;
                 case OperatingMode.Pressure:
-                    control.Pressure += 0.1;
+                    control.Pressure = Math.Round(control.Pressure + 0.1, 1);
                     if (control.Pressure > 20.0)
                     {
                         control.Pressure = 20.0;
