@@ -15,5 +15,13 @@ namespace PumpCommon
             Owner = owner;
             SummaryItems.ItemsSource = summary;
         }
+
+        /// <summary>
+        /// The tab shows this window modeless, where IsCancel alone does not close it.
+        /// </summary>
+        private void OnOk(object sender, RoutedEventArgs e)
+        {
+            Close();
+        }
     }
 }
