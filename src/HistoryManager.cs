@@ -411,7 +411,7 @@ namespace DataTrac
                 }
                 else
                 {
-                    wtr.WriteLine("Set Flow (mL/min),\"{0}\"", sampleSummary.Rate);
+                    wtr.WriteLine("Set Flow ({0}),\"{1}\"", sampleSummary.IsConnectPump ? "L/min" : "mL/min", sampleSummary.Rate);
                 }
 
                 wtr.WriteLine("Total Volume (L),\"{0}\"", sampleSummary.TotalVolume);
@@ -419,9 +419,9 @@ namespace DataTrac
                 wtr.WriteLine("Average Inlet Pressure (inH2O),\"{0}\"", sampleSummary.AverageInletPressure);
 
                 // Formatting with "{1}" returns only the unit name, the zero value being
-                // discarded.
-                wtr.WriteLine("Average Atmospheric Pressure ({0}),\"{1}\"", AtmosphericPressureDefaults.Format(0.0, "{1}"), sampleSummary.AverageAtmosphericPressure);
-                wtr.WriteLine("Average Temperature ({0}),\"{1}\"", TemperatureDefaults.GetExportUnit(), sampleSummary.AverageInletTemperature);
+                // discarded; "{0}" gives the value in that unit.
+                wtr.WriteLine("Average Atmospheric Pressure ({0}),\"{1}\"", AtmosphericPressureDefaults.Format(0.0, "{1}"), AtmosphericPressureDefaults.Format(sampleSummary.AverageAtmosphericPressure, "{0}"));
+                wtr.WriteLine("Average Temperature ({0}),\"{1}\"", TemperatureDefaults.GetExportUnit(), TemperatureDefaults.Format(sampleSummary.AverageInletTemperature, "{0}"));
             }
         }
 

@@ -47,6 +47,7 @@ namespace PumpStation
         private int calFactor;
         private string stagedPreset;
         private string imageVersion;
+        private long inletSum, inletCount;
 
         public Pump(int serial)
         {
@@ -79,8 +80,8 @@ namespace PumpStation
         public string[] Presets { get; private set; }
         public int State { get; private set; }
         public bool ConstantPressure { get; private set; }
-        public bool Calibrated { get; private set; }
-        public int CalibrationOffset { get; private set; }
+        public bool Calibrated { get; set; }
+        public int CalibrationOffset { get; set; }
         /// <summary>Time between periodic records while running; null means smplrate minutes.</summary>
         public TimeSpan? RecordInterval { get; set; }
         public TimeSpan ClockOffset { get; set; }
@@ -137,14 +138,20 @@ namespace PumpStation
             bool calibration = type == CalibrationStart || type == CalibrationAccepted || type == CalibrationCancelled;
             int flow = motorSince.HasValue ? FlowMlPerMin : 0;
             int inletPressure = InletPressure(flow);
+            // The inlet pressure average runs over the records of the sample.
+            if (type == ManualStart || type == CalibrationStart)
+                inletSum = inletCount = 0;
+            inletSum += inletPressure;
+            inletCount++;
             long on = (long)OnSecondsAt(t);
-            // Calibration records carry the offset in the volume field, as an unsigned 32-bit value.
-            long volume = calibration ? unchecked((uint)calFactor) : (long)(OnSecondsAt(t) * FlowMlPerMin / 60);
+            // Calibration records carry the offset in the volume field, times 1000 as the program
+            // reads that field in mL and takes whole litres of it (non-negative offsets only).
+            long volume = calibration ? unchecked((uint)(calFactor * 1000)) : (long)(OnSecondsAt(t) * FlowMlPerMin / 60);
             var values = new List<long>
             {
                 ConstantPressure ? Setting("pressure") : Setting("flow"), volume,
                 runStart.HasValue ? (long)(t - runStart.Value).TotalSeconds : 0, on,
-                inletPressure, inletPressure, 235, 235, 2992, 2992, 240, 240, 3900, 85,
+                inletPressure, inletSum / inletCount, 235, 235, 2992, 2992, 240, 240, 3900, 85,
                 IsConnect ? CalibrationOffset : 0, flow / 4
             };
             if (IsConnect)
