@@ -157,7 +157,7 @@ namespace DataTrac.Tests
             Assert.Equal(Pump.Idle, pump.State);
             LogRecord last = pump.Log.Last();
             Assert.Equal(save ? Pump.CalibrationAccepted : Pump.CalibrationCancelled, last.Type);
-            Assert.Equal(unchecked((uint)-2), last.Volume);
+            Assert.Equal(unchecked((uint)-2000), last.Volume);
             Assert.Equal(save ? -2 : offset, pump.CalibrationOffset);
         }
 

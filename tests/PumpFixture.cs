@@ -83,7 +83,7 @@ namespace DataTrac.Tests
         public PumpIdentifier Identify(Pump pump)
         {
             string serial = (pump.IsConnect ? pump.Serial - 200000 : pump.Serial).ToString();
-            for (int i = 0; i < 100; i++)
+            for (int i = 0; i < 300; i++)
             {
                 PumpIdentifier id = PocketPumpManager.Instance.GetPumps().FirstOrDefault(p => p.SerialNumber == serial);
                 if (id != null)

@@ -161,7 +161,8 @@ namespace PumpStation
             }
             log.Add(new LogRecord
             {
-                Time = t, SampleId = sampleId, Type = type, Values = values.ToArray(),
+                // A power-on record belongs to no sample.
+                Time = t, SampleId = type == PowerRecord ? 0 : sampleId, Type = type, Values = values.ToArray(),
                 Flags = (motorSince.HasValue ? 1 : 0) | (ConstantPressure ? 2 : 0) | (Calibrated ? 4 : 0)
             });
         }
