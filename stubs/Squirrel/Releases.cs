@@ -6,17 +6,15 @@
 //     <sha1> <file name> <size in bytes>
 // separated by spaces or tabs, e.g.
 //     3F786850E387550FDAB836ED7E6DC881DE23001B DataTrac-1.2.3-full.nupkg 1048576
-// The sha1 is 40 hex digits (any case). The file name is <id>-<version>[-full].nupkg, with a
-// version of 2 to 4 numeric parts, and names a zip file beside RELEASES. Lines for
-// <id>-<version>-delta.nupkg are skipped, as this stand-in only applies full packages. Blank lines
-// and lines starting with '#' are ignored; any other malformed line is an InvalidDataException.
-// The size must be a whole number but is otherwise unused; DownloadReleases checks the SHA1 of
-// each copied file. Versions compare with missing parts as 0 (1.2 = 1.2.0.0). ApplyReleases
-// unpacks the zip as it is (no lib/ folder is stripped) into app-<version>.
+// The file name is <id>-<version>[-full].nupkg, with a version of 2 to 4 numeric parts, and
+// names a zip file beside RELEASES. Lines for <id>-<version>-delta.nupkg are skipped, as this
+// stand-in only applies full packages. Blank lines and lines starting with '#' are ignored; any
+// other malformed line is an InvalidDataException. The size is unused; DownloadReleases checks
+// the SHA1 of each copied file. Versions compare with missing parts as 0 (1.2 = 1.2.0.0).
+// ApplyReleases unpacks the zip as it is into app-<version>.
 
 using System;
 using System.Collections.Generic;
-using System.Globalization;
 using System.IO;
 using System.Text.RegularExpressions;
 
@@ -26,9 +24,8 @@ namespace Squirrel
     public class ReleaseEntry
     {
         static readonly Regex NamePattern = new Regex(
-            @"^[^/\\]+?-(?<version>\d+(\.\d+){1,3})(?<kind>-full|-delta)?\.nupkg$",
+            @"^.+?-(?<version>\d+(\.\d+){1,3})(?<kind>-full|-delta)?\.nupkg$",
             RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
-        static readonly Regex Sha1Pattern = new Regex("^[0-9A-Fa-f]{40}$");
 
         ReleaseEntry(string sha1, string fileName, Version version)
         {
@@ -64,8 +61,7 @@ namespace Squirrel
 
                 string[] parts = line.Split(new[] { ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries);
                 Match name = parts.Length == 3 ? NamePattern.Match(parts[1]) : Match.Empty;
-                if (!name.Success || !Sha1Pattern.IsMatch(parts[0]) ||
-                    !long.TryParse(parts[2], NumberStyles.None, CultureInfo.InvariantCulture, out long _))
+                if (!name.Success)
                 {
                     throw new InvalidDataException(string.Format(
                         "{0}, line {1}: expected '<sha1> <id>-<version>[-full].nupkg <size>'", source, i + 1));
