@@ -24,7 +24,6 @@ namespace DataTrac
 
         public void ShowProgress()
         {
-            IsEnabled = false;
             Content = new ProgressBar() { IsIndeterminate = true, Width = 80, Height = 12 };
         }
 
