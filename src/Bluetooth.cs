@@ -26,7 +26,7 @@ namespace DataTrac
 
 
         #region BluetoothDI import
-        [DllImport("setupapi.dll", EntryPoint = "SetupDiGetClassDevs")]
+        [DllImport("setupapi.dll", EntryPoint = "SetupDiGetClassDevs", SetLastError = true)]
         internal static extern IntPtr SetupDiGetClassDevs(
             ref Guid ClassGuid,
             [MarshalAs(UnmanagedType.LPStr)] String enumerator,
@@ -41,7 +41,7 @@ namespace DataTrac
             );
 
 
-        [DllImport("setupapi.dll", EntryPoint = "SetupDiEnumDeviceInfo")]
+        [DllImport("setupapi.dll", EntryPoint = "SetupDiEnumDeviceInfo", SetLastError = true)]
         internal static extern Int32 SetupDiEnumDeviceInfo(
             IntPtr DeviceInfoSet,
             Int32 MemberIndex,
@@ -83,9 +83,9 @@ namespace DataTrac
             pdevinfoset = SetupDiGetClassDevs(ref guid, null, (IntPtr)IntPtr.Zero, Bluetooth.DIGCF_PRESENT);
             if (pdevinfoset == IntPtr.Zero)
             {
-                int err = Bluetooth.GetLastError();
-                // The error code is read immediately, before any other call can overwrite the
-                // thread's last error.
+                int err = Marshal.GetLastWin32Error();
+                // The runtime saves the call's last error at once (SetLastError), so its own
+                // calls while marshalling cannot overwrite it.
                 throw new BluetoothDIException(err);
             }
 
@@ -142,7 +142,7 @@ namespace DataTrac
 
                         return port;
                     }
-                    else if (GetLastError() == Bluetooth.ERROR_NO_MORE_ITEMS)
+                    else if (Marshal.GetLastWin32Error() == Bluetooth.ERROR_NO_MORE_ITEMS)
                         break;
                 }
                 // Reached only after the enumeration reports no more items without any name

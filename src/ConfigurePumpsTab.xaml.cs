@@ -121,6 +121,8 @@ namespace DataTrac
             try
             {
                 await PocketPumpManager.Instance.SetClock(selectedPump);
+                UpdateDateAndTime.ShowSuccess();
+                return;
             }
             catch (PumpBusyException)
             {
@@ -141,9 +143,8 @@ namespace DataTrac
             {
                 ErrorDialog.OtherPumpException(selectedPump.SerialNumber, ex.Message);
             }
-            // This runs after the catch blocks as well, so the button shows success even when a
-            // dialog reported an error.
-            UpdateDateAndTime.ShowSuccess();
+            // Reached only when setting the clock failed or was cancelled.
+            UpdateDateAndTime.CancelProgress();
         }
 
         /// <summary>
@@ -300,6 +301,7 @@ namespace DataTrac
                 // Success is shown only if both calls finish.
                 await SelectPump(selectedPump);
                 EraseHistoryButton.ShowSuccess();
+                return;
             }
             catch (PumpBusyException)
             {
@@ -320,6 +322,8 @@ namespace DataTrac
             {
                 ErrorDialog.OtherPumpException(selectedPump.SerialNumber, ex.Message);
             }
+            // Reached only when erasing failed or was cancelled.
+            EraseHistoryButton.CancelProgress();
         }
 
         /// <summary>

@@ -161,18 +161,41 @@ namespace DataTrac
             }
             else
             {
-                await PocketPumpManager.Instance.StartPump(control);
+                try
+                {
+                    await PocketPumpManager.Instance.StartPump(control);
+                }
+                catch (Exception ex)
+                {
+                    ErrorDialog.OtherPumpException(pump.SerialNumber, ex.Message);
+                }
             }
         }
 
         private async void OnPause(object sender, RoutedEventArgs e)
         {
-            await PocketPumpManager.Instance.PausePump();
+            try
+            {
+                await PocketPumpManager.Instance.PausePump();
+            }
+            catch (Exception ex)
+            {
+                ErrorDialog.OtherPumpException(pump.SerialNumber, ex.Message);
+            }
         }
 
         private async void OnStop(object sender, RoutedEventArgs e)
         {
-            await PocketPumpManager.Instance.StopPump();
+            try
+            {
+                await PocketPumpManager.Instance.StopPump();
+            }
+            catch (Exception ex)
+            {
+                // No summary is shown for a stop the pump did not take.
+                ErrorDialog.OtherPumpException(pump.SerialNumber, ex.Message);
+                return;
+            }
 
             //Hack
             this.ReadoutSection.DataContext = null;
@@ -335,8 +358,9 @@ namespace DataTrac
                     await PocketPumpManager.Instance.CancelCalibrate();
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                ErrorDialog.OtherPumpException(pump.SerialNumber, ex.Message);
             }
         }
     }

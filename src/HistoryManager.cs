@@ -591,9 +591,21 @@ namespace DataTrac
                     }
                     else
                     {
-                        // If the existing log cannot be loaded, a fresh sample with the found
-                        // summary is used.
+                        // If the existing log cannot be loaded, the record is kept as an orphan
+                        // so that the log is not overwritten.
                         sample = LoadSample(summary);
+                        if (sample == null)
+                        {
+                            Console.WriteLine("Could not load sample id {0} from pump {1}; recording record as orphan",
+                                              record.SampleId,
+                                              pumpId);
+                            using (StreamWriter wtr = new StreamWriter(Path.Combine(orphanfolder, pumpId + ".log"), true))
+                            {
+                                record.Save(wtr);
+                            }
+
+                            continue;
+                        }
                     }
 
                     if (sample == null)

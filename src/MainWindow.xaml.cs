@@ -94,7 +94,7 @@ namespace DataTrac
                 }
                 catch (Exception e)
                 {
-                    Window window = new ErrorDialog("Unable to access Bluetooth adapter: {0}", e.Message);
+                    Window window = new ErrorDialog("Bluetooth Adapter Error", string.Format("Unable to access Bluetooth adapter: {0}", e.Message));
                     window.Owner = this;
                     window.ShowDialog();
                 }
@@ -140,6 +140,7 @@ namespace DataTrac
         /// </summary>
         public async Task UpdatePrompt()
         {
+            ProgressDialog d = null;
             try
             {
                 UpdateDialog dialog = new UpdateDialog("DataTrac Update",
@@ -171,7 +172,7 @@ namespace DataTrac
                         progress.IsActive = true;
                         progress.CurrentRecord = 0;
 
-                        ProgressDialog d = new ProgressDialog()
+                        d = new ProgressDialog()
                         {
                             Progress = progress,
                             ProgressFormatString = "Updating DataTrac ({0:0}%)",
@@ -201,6 +202,15 @@ namespace DataTrac
             catch (Exception e)
             {
                 Console.WriteLine("Update exception: {0}", e.Message);
+                if (d != null)
+                {
+                    // The progress dialog cannot be closed by the user, so a failed update closes it.
+                    d.CanCancel = true;
+                    d.Close();
+                }
+                Window window = new ErrorDialog("Update Failed", string.Format("DataTrac could not be updated: {0}", e.Message));
+                window.Owner = this;
+                window.ShowDialog();
             }
         }
 

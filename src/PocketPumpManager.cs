@@ -77,7 +77,7 @@ namespace DataTrac
 						{
 							if (DateTime.Now - startTime > TimeSpan.FromSeconds(1.0))
 							{
-								serialPort = null;
+								throw new TimeoutException();
 							}
 						}
 					}
@@ -161,7 +161,7 @@ namespace DataTrac
 								while (!ReadLine().StartsWith("OK"))
 								{
 									if (DateTime.Now - startTime > TimeSpan.FromSeconds(1.0))
-									serialPort = null;
+									throw new TimeoutException();
 								}
 							}
 						}
@@ -246,8 +246,10 @@ namespace DataTrac
 			}
 			catch (Exception ex)
 			{
-				// On any start failure serialPort is left null, so StartScan, StopScan and the
-				// scan loop treat the manager as not running.
+				// On any start failure the port is closed and serialPort is left null, so StartScan,
+				// StopScan and the scan loop treat the manager as not running.
+				if (serialPort != null)
+					serialPort.Close();
 				serialPort = null;
 				throw;
 			}
@@ -563,9 +565,9 @@ namespace DataTrac
 				try
 				{
 					int snl = int.Parse(info.SerialNumber, CultureInfo.InvariantCulture);
-					// Example: mfgsn 200456 is shown as 456... (200456 - 200000); 200000 itself
-					// and smaller values are left unchanged.
-					if (snl > 200000)
+					// Example: mfgsn 400456 is shown as 200456 (400456 - 200000), as the scan
+					// lists it; values below 400000 are left unchanged.
+					if (snl >= 400000)
 						info.SerialNumber = (snl - 200000).ToString();
 				}
 				catch (FormatException ex)
@@ -706,9 +708,9 @@ namespace DataTrac
 			await ConnectAndPerform(pump, (token) =>
 			{
 				ThrowIfPumpBusy();
-				// Local time, formatted with the current culture's calendar; the pattern itself
-				// uses fixed separators.
-				SetSetting(RTC_KEY, DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"));
+				// Local time, formatted with the invariant culture's Gregorian calendar and fixed
+				// separators.
+				SetSetting(RTC_KEY, DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture));
 
 				return null;
 			});

@@ -163,6 +163,33 @@ namespace DataTrac.Tests
                 File.ReadLines(Path.Combine(Data, "Logs", "Orphans", "100102.log")).Last());
         }
 
+        [Fact]
+        public void ResumeOfASampleWhoseLogCannotBeReadKeepsTheLog()
+        {
+            var start = new HistoryRecord { Index = 1, Timestamp = new DateTime(2020, 6, 1, 10, 0, 0), SampleId = 7, Type = HistoryRecordType.ManualStart, Rate = 100 };
+            var pause = new HistoryRecord { Index = 2, Timestamp = start.Timestamp.AddMinutes(1), SampleId = 7, Type = HistoryRecordType.ManualPause, Rate = 100 };
+            string file = Path.Combine(Data, "Logs", new HistorySummary { PumpSerialNumber = "190002", StartTime = start.Timestamp, SampleId = 7 }.BuildPath());
+            string orphans = Path.Combine(Data, "Logs", "Orphans", "190002.log");
+            try
+            {
+                HistoryManager.Instance.AddRecords("190002", new List<HistoryRecord> { start, pause }, false, false);
+                string[] lines = File.ReadAllLines(file);
+                lines[lines.Length - 1] = lines[lines.Length - 1].Substring(0, 30);
+                File.WriteAllLines(file, lines);
+
+                HistoryManager.Instance.AddRecords("190002", new List<HistoryRecord> { start }, false, false);
+
+                Assert.Equal(lines, File.ReadAllLines(file));
+                Assert.StartsWith("1,2020-06-01T10:00:00,7,ManualStart,", File.ReadLines(orphans).Last());
+            }
+            finally
+            {
+                File.Delete(file);
+                File.Delete(orphans);
+                HistoryManager.Instance.LoadSummaries();
+            }
+        }
+
         [Theory]
         [InlineData("cal accept", true)]
         [InlineData("cal cancel", false)]

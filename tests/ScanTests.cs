@@ -1,6 +1,8 @@
+using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using System.Threading.Tasks;
 using PumpStation;
 using Xunit;
@@ -71,6 +73,24 @@ namespace DataTrac.Tests
             {
                 pump.InRange = true;
             }
+        }
+
+        [Fact]
+        public async Task SessionsGoOnWhenTheAdapterIsSlowToTurnScanningOffAndOn()
+        {
+            PumpIdentifier id = fixture.Identify(fixture.Pump(100101));
+            fixture.Station.ScanReplyDelay = TimeSpan.FromSeconds(1.5);
+            try
+            {
+                // The session turns scanning off before it and on again after it.
+                Assert.Equal("100101", (await PocketPumpManager.Instance.GetPumpInfo(id)).SerialNumber);
+                Thread.Sleep(2000);
+            }
+            finally
+            {
+                fixture.Station.ScanReplyDelay = TimeSpan.Zero;
+            }
+            Assert.Equal("100101", (await PocketPumpManager.Instance.GetPumpInfo(id)).SerialNumber);
         }
 
         [Fact]

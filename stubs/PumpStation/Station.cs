@@ -27,6 +27,8 @@ namespace PumpStation
         public List<Pump> Pumps { get; private set; }
         /// <summary>Time between rounds of RESP lines in scan mode.</summary>
         public TimeSpan ScanPeriod { get; set; }
+        /// <summary>How long ATS and ATH take to answer OK; ATS scans at once, ATH scans on until OK.</summary>
+        public TimeSpan ScanReplyDelay { get; set; }
 
         /// <summary>The pump announcing this serial (400000 and up for a Connect pump).</summary>
         public Pump Find(int serial)
@@ -95,6 +97,27 @@ namespace PumpStation
             }
             if (connected != null)
                 return connected.InRange ? connected.Command(command) : new List<string>();
+            if ((command == "ATS" || command == "ATH") && ScanReplyDelay > TimeSpan.Zero)
+            {
+                scanning |= command == "ATS";
+                TimeSpan delay = ScanReplyDelay;
+                ThreadPool.QueueUserWorkItem(state =>
+                {
+                    Thread.Sleep(delay);
+                    try
+                    {
+                        lock (sync)
+                        {
+                            scanning = command == "ATS";
+                            Write("OK");
+                        }
+                    }
+                    catch (IOException)
+                    {
+                    }
+                });
+                return new List<string>();
+            }
             if (command == "ATS" || command == "ATH")
                 scanning = command == "ATS";
             else if (command.StartsWith("ATD "))
