@@ -1,5 +1,5 @@
 // Stand-in for the Squirrel update framework, which the package registry here does not serve.
-// Written from DataTrac's own calls (src/WeldeRen/App.xaml.cs, src/MainWindow.xaml.cs), so it has
+// Written from DataTrac's own calls (src/App.xaml.cs, src/MainWindow.xaml.cs), so it has
 // only the members the program uses.
 //
 // RELEASES format: a plain text file named RELEASES in the update folder, one release per line:

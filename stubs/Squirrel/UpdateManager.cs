@@ -1,5 +1,5 @@
 // Stand-in for the Squirrel update framework, which the package registry here does not serve.
-// Written from DataTrac's own calls (src/WeldeRen/App.xaml.cs, src/MainWindow.xaml.cs), so it has
+// Written from DataTrac's own calls (src/App.xaml.cs, src/MainWindow.xaml.cs), so it has
 // only the members the program uses. It does no OS integration: the shortcut and uninstall-entry
 // calls are no-ops. The RELEASES file format is described in Releases.cs.
 
