@@ -80,7 +80,7 @@ namespace DataTrac
             IntPtr pdevinfoset = IntPtr.Zero;
             // A null enumerator and no parent window ask for every device of this class rather
             // than one bus.
-            pdevinfoset = SetupDiGetClassDevs(ref guid, null, (IntPtr)IntPtr.Zero, Bluetooth.DIGCF_PRESENT);
+            pdevinfoset = SetupDiGetClassDevs(ref guid, null, IntPtr.Zero, Bluetooth.DIGCF_PRESENT);
             if (pdevinfoset == IntPtr.Zero)
             {
                 int err = Marshal.GetLastWin32Error();

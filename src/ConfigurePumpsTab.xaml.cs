@@ -174,7 +174,6 @@ namespace DataTrac
             pd.Owner = Window.GetWindow(this);
             bool success = true;
 
-            SynchronizationContext context = new SynchronizationContext();
             // The continuation runs off the UI thread, so every dialog and window call is
             // marshalled through Dispatcher.Invoke.
             Task t2 = t.ContinueWith((task) =>

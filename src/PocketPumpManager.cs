@@ -218,7 +218,7 @@ namespace DataTrac
 
 				// Create a Port object with our desired settings.
 				serialPort = new SerialPort();
-				serialPort.PortName = (string)bluetoothCom;
+				serialPort.PortName = bluetoothCom;
 				serialPort.BaudRate = 9600;
 				serialPort.Parity = Parity.None;
 				serialPort.StopBits = StopBits.One;
@@ -798,26 +798,25 @@ namespace DataTrac
 				case HistoryRecordType.Power:
 				case HistoryRecordType.Calibrate:
 				case HistoryRecordType.Fault:
-					uint vol = uint.Parse(values[5], CultureInfo.InvariantCulture);
-					result.TotalVolume = (int)vol;
+					result.TotalVolume = (int)uint.Parse(values[5], CultureInfo.InvariantCulture);
 					break;
 
 				default:
-					result.TotalVolume = (double)(uint.Parse(values[5], CultureInfo.InvariantCulture)) / 1000.0;
+					result.TotalVolume = uint.Parse(values[5], CultureInfo.InvariantCulture) / 1000.0;
 					break;
 			}
 
 			result.TotalTime = TimeSpan.FromSeconds(uint.Parse(values[6], CultureInfo.InvariantCulture));
 			result.OnTime = TimeSpan.FromSeconds(uint.Parse(values[7], CultureInfo.InvariantCulture));
-			result.InletPressure = (double)int.Parse(values[8], CultureInfo.InvariantCulture) / 10.0;
-			result.InletPressureAverage = (double)int.Parse(values[9], CultureInfo.InvariantCulture) / 10.0;
-			result.InletTemperature = (double)int.Parse(values[10], CultureInfo.InvariantCulture) / 10.0;
-			result.InletTemperatureAverage = (double)int.Parse(values[11], CultureInfo.InvariantCulture) / 10.0;
-			result.AtmosphericPressure = (double)int.Parse(values[12], CultureInfo.InvariantCulture) / 100.0;
-			result.AtmosphericPressureAverage = (double)int.Parse(values[13], CultureInfo.InvariantCulture) / 100.0;
-			result.AtmosphericTemperature = (double)int.Parse(values[14], CultureInfo.InvariantCulture) / 10.0;
-			result.AtmosphericTemperatureAverage = (double)int.Parse(values[15], CultureInfo.InvariantCulture) / 10.0;
-			result.BatteryVoltage = (double)int.Parse(values[16], CultureInfo.InvariantCulture) / 1000.0;
+			result.InletPressure = int.Parse(values[8], CultureInfo.InvariantCulture) / 10.0;
+			result.InletPressureAverage = int.Parse(values[9], CultureInfo.InvariantCulture) / 10.0;
+			result.InletTemperature = int.Parse(values[10], CultureInfo.InvariantCulture) / 10.0;
+			result.InletTemperatureAverage = int.Parse(values[11], CultureInfo.InvariantCulture) / 10.0;
+			result.AtmosphericPressure = int.Parse(values[12], CultureInfo.InvariantCulture) / 100.0;
+			result.AtmosphericPressureAverage = int.Parse(values[13], CultureInfo.InvariantCulture) / 100.0;
+			result.AtmosphericTemperature = int.Parse(values[14], CultureInfo.InvariantCulture) / 10.0;
+			result.AtmosphericTemperatureAverage = int.Parse(values[15], CultureInfo.InvariantCulture) / 10.0;
+			result.BatteryVoltage = int.Parse(values[16], CultureInfo.InvariantCulture) / 1000.0;
 			result.BatteryPercent = int.Parse(values[17], CultureInfo.InvariantCulture);
 
 			if (IsConnectPump)
@@ -1119,7 +1118,7 @@ namespace DataTrac
 
 				token.ThrowIfCancellationRequested();
 
-				control.Pressure = (double) GetSettingInt(PRESSURE_KEY)/10.0;
+				control.Pressure = GetSettingInt(PRESSURE_KEY)/10.0;
 				token.ThrowIfCancellationRequested();
 
 				SortedDictionary<string, string> statusValues = GetPumpStatus();
@@ -1423,7 +1422,7 @@ namespace DataTrac
 						// larger.
 						serialPort.ReadTimeout = HISTORY_TIMEOUT;
 
-						WriteLine(String.Format("log clear all"));
+						WriteLine("log clear all");
 						ReadLine();
 					}
 					finally
@@ -1627,7 +1626,7 @@ namespace DataTrac
 						WriteLine("fw erase");
 						do
 						{
-						} while ((string)ReadLine() != "erase complete");
+						} while (ReadLine() != "erase complete");
 					}
 
 					foreach (string line in firmware)
