@@ -484,10 +484,10 @@ namespace DataTrac
         /// </summary>
         public DateTime LastRecordForPump(string pumpId, bool isConnectPump)
         {
-            var x = isConnectPump ? connectPumpTimestamps : pocketPumpTimestamps;
-            if (x.ContainsKey(pumpId))
+            var timestamps = isConnectPump ? connectPumpTimestamps : pocketPumpTimestamps;
+            if (timestamps.ContainsKey(pumpId))
             {
-                return x[pumpId];
+                return timestamps[pumpId];
             }
 
             return default(DateTime);

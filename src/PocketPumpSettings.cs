@@ -264,9 +264,9 @@ namespace DataTrac {
 		protected void OnPropertyChanged(string name) {
 			// The handler is copied to a local so a subscriber removed between the null check and
 			// the call cannot cause a null invocation.
-			var c = PropertyChanged;
-			if(c != null) {
-				c(this, new PropertyChangedEventArgs(name));
+			var handler = PropertyChanged;
+			if(handler != null) {
+				handler(this, new PropertyChangedEventArgs(name));
 			}
 		}
 

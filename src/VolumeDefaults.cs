@@ -11,13 +11,12 @@ namespace DataTrac
         {
             // The mbar value is divided by ten, so the settings' standard pressure must be in the
             // same scaled unit for the ratio to hold.
-            double pressureMbar = AtmosphericPressure.ConvertTo(pressure, AtmosphericPressureUnit.mbar) / 10.0;
-            double stdPressureMbar = Properties.Settings.Default.STPPressure;
+            double pressureKPa = AtmosphericPressure.ConvertTo(pressure, AtmosphericPressureUnit.mbar) / 10.0;
+            double stdPressureKPa = Properties.Settings.Default.STPPressure;
             double temp = temperature + 273.15;
             double stdTemp = Properties.Settings.Default.STPTemperature + 273.15;
-            double vol = volume;
 
-            return ((pressureMbar * vol) / temp) * (stdTemp / stdPressureMbar);
+            return ((pressureKPa * volume) / temp) * (stdTemp / stdPressureKPa);
         }
     }
 }
