@@ -17,7 +17,7 @@ namespace DataTrac
         /// </summary>
         protected override void ValidateFlowRate()
         {
-            if (Flow < 500 || Flow > 5000)
+            if (Flow < MinFlow || Flow > MaxFlow)
             {
                 AddError("Flow", INVALID_FLOW);
             }

@@ -276,9 +276,9 @@ namespace DataTrac
                     break;
                 case OperatingMode.Pressure:
                     control.Pressure = Math.Round(control.Pressure - 0.1, 1);
-                    if (control.Pressure < 1.0)
+                    if (control.Pressure < control.MinPressure)
                     {
-                        control.Pressure = 1.0;
+                        control.Pressure = control.MinPressure;
                     }
                     break;
             }
@@ -300,9 +300,9 @@ namespace DataTrac
                     break;
                 case OperatingMode.Pressure:
                     control.Pressure = Math.Round(control.Pressure + 0.1, 1);
-                    if (control.Pressure > 20.0)
+                    if (control.Pressure > control.MaxPressure)
                     {
-                        control.Pressure = 20.0;
+                        control.Pressure = control.MaxPressure;
                     }
                     break;
             }

@@ -20,7 +20,7 @@ namespace DataTrac
         /// </summary>
         protected override void ValidateFlowRate()
         {
-            if (OperatingMode == OperatingMode.Flow && (Flow < 5 || Flow > 500))
+            if (OperatingMode == OperatingMode.Flow && (Flow < MinFlow || Flow > MaxFlow))
                 AddError("Flow", INVALID_FLOW);
             else
                 RemoveError("Flow", INVALID_FLOW);

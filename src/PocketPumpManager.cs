@@ -367,7 +367,7 @@ namespace DataTrac
 				}
 
 				// Disable auto timeout mode, although this is actually serial port level.
-				serialPort.ReadTimeout = -1;
+				serialPort.ReadTimeout = SerialPort.InfiniteTimeout;
 			}
 		}
 
@@ -1270,9 +1270,9 @@ namespace DataTrac
 					if (control.OperatingMode == OperatingMode.ConstantFlow)
 					{
 						if (control is ConnectPumpControl)
-							SetSettingInt("flow", control.Flow / 10);
+							SetSettingInt(FLOW_KEY, control.Flow / 10);
 						else
-							SetSettingInt("flow", control.Flow);
+							SetSettingInt(FLOW_KEY, control.Flow);
 
 						WriteLine("pump start");
 						ReadLine();
@@ -1280,7 +1280,7 @@ namespace DataTrac
 					else if (control.OperatingMode == OperatingMode.ConstantPressure)
 					{
 						// Truncated, not rounded: 1.99 is sent as 19.
-						SetSettingInt("pressure", (int)(control.Pressure * 10));
+						SetSettingInt(PRESSURE_KEY, (int)(control.Pressure * 10));
 						WriteLine("pump start pressure");
 						ReadLine();
 					}
@@ -1543,9 +1543,9 @@ namespace DataTrac
 				lock (serialPortLock)
 				{
 					if (control is ConnectPumpControl)
-						SetSettingInt("flow", control.Flow / 10);
+						SetSettingInt(FLOW_KEY, control.Flow / 10);
 					else
-						SetSettingInt("flow", control.Flow);
+						SetSettingInt(FLOW_KEY, control.Flow);
 
 					WriteLine("pump cal start");
 					ReadLine();

@@ -107,7 +107,7 @@ namespace DataTrac
 
         protected virtual void ValidatePressure()
         {
-            if (OperatingMode == OperatingMode.Pressure && (pressure < 1.0 || pressure > 20.0))
+            if (OperatingMode == OperatingMode.Pressure && (pressure < MinPressure || pressure > MaxPressure))
                 AddError("Pressure", INVALID_PRESSURE);
             else
                 RemoveError("Pressure", INVALID_PRESSURE);
