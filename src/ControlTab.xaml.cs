@@ -1,13 +1,10 @@
 using PumpCommon;
 using System;
-using System.CodeDom.Compiler;
 using System.Collections.Generic;
-using System.Runtime.CompilerServices;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Documents;
-using System.Windows.Markup;
 using System.Windows.Media;
 using System.Windows.Threading;
 
@@ -16,7 +13,7 @@ namespace DataTrac
     /// <summary>
     /// Interaction logic for ControlTab.xaml
     /// </summary>
-    public partial class ControlTab : UserControl, IComponentConnector
+    public partial class ControlTab : UserControl
     {
         private PumpIdentifier pump;
         private PumpControl control;

@@ -1,13 +1,10 @@
 using System;
-using System.CodeDom.Compiler;
 using System.ComponentModel;
 using System.Diagnostics;
 using System.Reflection;
-using System.Runtime.CompilerServices;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Documents;
-using System.Windows.Markup;
 using System.Windows.Navigation;
 using System.Windows.Threading;
 
@@ -16,7 +13,7 @@ namespace DataTrac
 	/// <summary>
 	/// Interaction logic for HelpTab.xaml
 	/// </summary>
-	public partial class HelpTab : UserControl, INotifyPropertyChanged, IComponentConnector
+	public partial class HelpTab : UserControl, INotifyPropertyChanged
 	{
         private DispatcherTimer timer = new DispatcherTimer();
         private bool userStoppedTimer;
