@@ -6,10 +6,7 @@ namespace DataTrac
     public class OperatingModeConverter : EnumConverter<OperatingMode>
     {
     }
-}
 
-namespace DataTrac
-{
     /// <summary>
     /// Binds the Run, Pause and Stop buttons to a pump's RunState.
     /// </summary>
